@@ -58,7 +58,7 @@ namespace GalveTix.CalbeMex
                 {
                     // Try and load the file
                     // if it worked
-                    if (UpdateSteps.Load(switches.InputFileName))
+                    if ((commandLineParsedOk = UpdateSteps.Load(switches.InputFileName)) == true)
                     {
                         // create the sql connection object.
                         SqlConnection sqlConnection = null;
@@ -149,7 +149,7 @@ namespace GalveTix.CalbeMex
 
             foreach (string commandLineArg in commandLineArgs)
             {
-                if (commandLineArg.IndexOfAny(new char[] { ' ', '\t' }) > 0)
+                if (commandLineArg.IndexOfAny(new char[] { ' ', '\t' }) >= 0)
                 {
                     builder.AppendFormat(" \"{0}\"", commandLineArg);
                 }
