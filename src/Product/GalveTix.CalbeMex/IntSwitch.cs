@@ -34,7 +34,7 @@ namespace GalveTix.CalbeMex
 		/// </summary>
 		private void initialise()
 		{
-			valuePattern = ")((?<value>.+))";
+			valuePattern = ")((?<value>\\S+))";
 			Value = 0;
 			typeName = "Integer";
 		}
