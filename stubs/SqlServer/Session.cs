@@ -50,16 +50,22 @@ public sealed class Session
             while (tds.Read() is { } message)
             {
                 var answer = new TokenWriter();
-                switch (message.Type)
+                try
                 {
-                    case 0x01: Batch(answer, message.Data); break;
-                    case 0x03: Rpc(answer, message.Data); break;
-                    case 0x07: BulkLoad(answer, message.Data); break;
-                    case 0x06: answer.DoneToken(TokenWriter.Done, TokenWriter.DoneAttention, 0, 0); break;
-                    default:
-                        answer.Message(40000, 16, $"The stand-in does not take TDS messages of type 0x{message.Type:X2}.");
-                        answer.DoneToken(TokenWriter.Done, TokenWriter.DoneError, 0, 0);
-                        break;
+                    switch (message.Type)
+                    {
+                        case 0x01: Batch(answer, message.Data); break;
+                        case 0x03: Rpc(answer, message.Data); break;
+                        case 0x07: BulkLoad(answer, message.Data); break;
+                        case 0x06: answer.DoneToken(TokenWriter.Done, TokenWriter.DoneAttention, 0, 0); break;
+                        default: throw new SqlError(40000, 16, $"The stand-in does not take TDS messages of type 0x{message.Type:X2}.");
+                    }
+                }
+                catch (SqlError e)
+                {
+                    answer = new TokenWriter();
+                    answer.Message(e.Number, e.Class, e.Message);
+                    answer.DoneToken(TokenWriter.Done, TokenWriter.DoneError, 0, 0);
                 }
                 tds.Send(TdsStream.Response, answer.ToArray());
             }
@@ -443,7 +449,6 @@ public sealed class Session
     private void BulkLoad(TokenWriter answer, byte[] data)
     {
         var reader = new TdsReader(data);
-        int count = 0;
         try
         {
             if (bulkTable == null || reader.Byte() != 0x81) throw new SqlError(4804, 16, "A bulk load must follow INSERT BULK.");
@@ -455,6 +460,7 @@ public sealed class Session
                 var type = reader.TypeInfo();
                 columns[i] = (reader.BVarChar(), type);
             }
+            int count = 0;
             using var transaction = sqlite.BeginTransaction();
             using var insert = sqlite.CreateCommand();
             insert.CommandText = $"INSERT INTO {bulkTable} ({string.Join(", ", columns.Select(c => "[" + c.Name.Replace("]", "]]") + "]"))}) " +
@@ -464,16 +470,14 @@ public sealed class Session
                 insert.Parameters.Clear();
                 for (int i = 0; i < columns.Length; i++)
                     insert.Parameters.AddWithValue("$p" + i, reader.Value(columns[i].Type));
-                insert.ExecuteNonQuery();
-                count++;
+                count += insert.ExecuteNonQuery();
             }
             transaction.Commit();
             answer.DoneToken(TokenWriter.Done, TokenWriter.DoneCount, 0, count);
         }
-        catch (Exception e) when (e is SqlError or SqliteException)
+        catch (SqliteException e)
         {
-            answer.Message(e is SqlError error ? error.Number : 4815, 16, e.Message);
-            answer.DoneToken(TokenWriter.Done, TokenWriter.DoneError, 0, 0);
+            throw new SqlError(4815, 16, e.Message);
         }
         finally
         {

@@ -254,50 +254,31 @@ public sealed class TdsReader
     /// <summary>Skips the ALL_HEADERS that start a batch or an RPC.</summary>
     public void SkipAllHeaders() => Position += BitConverter.ToInt32(data, Position);
 
-    /// <summary>Reads a TYPE_INFO of the kinds the client sends: int, float, (n)varchar.</summary>
+    /// <summary>Reads a TYPE_INFO of the kinds the client sends: int, float and nvarchar up to 4000 characters.</summary>
     public (byte Type, int Length) TypeInfo()
     {
         byte type = Byte();
-        switch (type)
-        {
-            case 0x26:
-            case 0x6D:
-            case 0x68:
-                return (type, Byte());
-            case 0xE7:
-            case 0xEF:
-            case 0xA7:
-            case 0xAF:
-                int length = UShort();
-                Position += 5;
-                return (type, length);
-            default:
-                throw new SqlError(8016, 16, $"The stand-in does not read TDS type 0x{type:X2}.");
-        }
+        if (type is 0x26 or 0x6D)
+            return (type, Byte());
+        int length = type == 0xE7 ? UShort() : 0xFFFF;
+        if (length == 0xFFFF)
+            throw new SqlError(8016, 16, $"The stand-in does not read TDS type 0x{type:X2} of length {length}.");
+        Position += 5;
+        return (type, length);
     }
 
     /// <summary>Reads a value of a type read by TypeInfo; DBNull for NULL.</summary>
     public object Value((byte Type, int Length) type)
     {
-        if (type.Type is 0x26 or 0x6D or 0x68)
+        if (type.Type == 0xE7)
         {
-            int size = Byte();
-            if (size == 0) return DBNull.Value;
-            var bytes = Bytes(size);
-            if (type.Type == 0x6D) return size == 4 ? BitConverter.ToSingle(bytes) : BitConverter.ToDouble(bytes);
-            return size switch { 1 => bytes[0], 2 => BitConverter.ToInt16(bytes), 4 => BitConverter.ToInt32(bytes), _ => BitConverter.ToInt64(bytes) };
+            int byteCount = UShort();
+            return byteCount == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(Bytes(byteCount));
         }
-        bool unicode = type.Type is 0xE7 or 0xEF;
-        if (type.Length == 0xFFFF)
-        {
-            // PLP: a total length, then chunks until one of length 0.
-            if (BitConverter.ToUInt64(Bytes(8)) == ulong.MaxValue) return DBNull.Value;
-            var all = new MemoryStream();
-            for (int chunk = Int(); chunk > 0; chunk = Int()) all.Write(Bytes(chunk));
-            return unicode ? Encoding.Unicode.GetString(all.ToArray()) : Encoding.Latin1.GetString(all.ToArray());
-        }
-        int byteCount = UShort();
-        if (byteCount == 0xFFFF) return DBNull.Value;
-        return unicode ? Encoding.Unicode.GetString(Bytes(byteCount)) : Encoding.Latin1.GetString(Bytes(byteCount));
+        int size = Byte();
+        if (size == 0) return DBNull.Value;
+        var bytes = Bytes(size);
+        if (type.Type == 0x6D) return size == 4 ? BitConverter.ToSingle(bytes) : BitConverter.ToDouble(bytes);
+        return size switch { 1 => bytes[0], 2 => BitConverter.ToInt16(bytes), 4 => BitConverter.ToInt32(bytes), _ => BitConverter.ToInt64(bytes) };
     }
 }
