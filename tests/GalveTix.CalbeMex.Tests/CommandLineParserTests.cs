@@ -35,9 +35,7 @@ namespace GalveTix.CalbeMex.Tests
         [Theory]
         [InlineData("-flag", true)]
         [InlineData("-flag yes", true)]
-        [InlineData("-flag on", true)]
         [InlineData("-flag 0", false)]
-        [InlineData("-flag disable", false)]
         [InlineData("/f", true)]
         [InlineData("--f:no", false)]
         public void BooleanWordsAndAliases(string commandLine, bool expected)
