@@ -161,9 +161,7 @@ public sealed class Session
 
     private static void Attach(SqliteConnection connection, string file, string schema)
     {
-        using var command = connection.CreateCommand();
-        command.CommandText = $"ATTACH DATABASE $file AS [{schema.Replace("]", "]]")}]";
-        command.Parameters.AddWithValue("$file", file);
+        using var command = Command(connection, $"ATTACH DATABASE $file AS [{schema.Replace("]", "]]")}]", new() { ["$file"] = file });
         command.ExecuteNonQuery();
     }
 
@@ -264,13 +262,15 @@ public sealed class Session
         else if ((m = Regex.Match(sql, $@"^alter\s+database\s+{NamePattern}\s+set\s+compatibility_level\s*=\s*(\d+)$", Options)).Success)
         {
             using var connection = Open(Existing(Unquote(m.Groups[1].Value)));
-            Execute(connection, "PRAGMA user_version = " + int.Parse(m.Groups[2].Value));
+            using var command = Command(connection, "PRAGMA user_version = " + int.Parse(m.Groups[2].Value), null);
+            command.ExecuteNonQuery();
         }
         else if ((m = Regex.Match(sql, @"^exec\s+(?:master\.\.)?sp_helpdb\s+(@\w+)$", Options)).Success)
         {
             string name = Existing(Convert.ToString(parameters[m.Groups[1].Value]));
             using var connection = Open(name);
-            long level = Convert.ToInt64(new SqliteCommand("PRAGMA user_version", connection).ExecuteScalar());
+            using var command = Command(connection, "PRAGMA user_version", null);
+            long level = Convert.ToInt64(command.ExecuteScalar());
             Result(answer, done, new[] { new Column("name", ColumnKind.NVarChar), new Column("compatibility_level", ColumnKind.BigInt) },
                 new[] { new object[] { name, level == 0 ? server.CompatibilityLevel : level } });
         }
@@ -384,7 +384,7 @@ public sealed class Session
         answer.DoneToken(done, TokenWriter.DoneMore | TokenWriter.DoneCount, 0xC1, rows.Length);
     }
 
-    private SqliteCommand Command(SqliteConnection connection, string sql, Dictionary<string, object> parameters)
+    private static SqliteCommand Command(SqliteConnection connection, string sql, Dictionary<string, object> parameters)
     {
         var command = connection.CreateCommand();
         command.CommandText = sql;
@@ -394,17 +394,15 @@ public sealed class Session
         return command;
     }
 
-    private static void Execute(SqliteConnection connection, string sql)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
     private object[][] Query(string sql, Dictionary<string, object> parameters = null)
     {
         using var command = Command(sqlite, sql, parameters);
         using var reader = command.ExecuteReader();
+        return ReadRows(reader);
+    }
+
+    private static object[][] ReadRows(SqliteDataReader reader)
+    {
         var rows = new List<object[]>();
         while (reader.Read())
         {
@@ -426,13 +424,7 @@ public sealed class Session
             return;
         }
         var declared = Enumerable.Range(0, reader.FieldCount).Select(i => KindOf(reader.GetDataTypeName(i))).ToArray();
-        var rows = new List<object[]>();
-        while (reader.Read())
-        {
-            var row = new object[reader.FieldCount];
-            reader.GetValues(row);
-            rows.Add(row);
-        }
+        var rows = ReadRows(reader);
         var columns = Enumerable.Range(0, reader.FieldCount).Select(i =>
         {
             var values = rows.Select(r => r[i]).Where(v => v is not DBNull).ToList();
@@ -442,7 +434,7 @@ public sealed class Session
                 : ColumnKind.NVarChar;
             return new Column(reader.GetName(i), kind);
         }).ToArray();
-        Result(answer, done, columns, rows.ToArray());
+        Result(answer, done, columns, rows);
     }
 
     /// <summary>A bulk load after INSERT BULK: the client's COLMETADATA, its ROWs, then DONE.</summary>
