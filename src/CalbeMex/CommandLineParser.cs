@@ -85,7 +85,7 @@ namespace GalveTix.CalbeMex {
                 output.AppendFormat("{0}\n", "Option settings:");
                 output.Append("\n");
                 foreach (CommandSwitch cmdSwitch in Switches) {
-                    output.AppendFormat("\t{0,-10} {1}\n", cmdSwitch.Name, cmdSwitch.Value.ToString());
+                    output.AppendFormat("\t{0,-10} {1}\n", cmdSwitch.Name, cmdSwitch.Value);
                 }
                 return output.ToString();
             }
@@ -99,7 +99,7 @@ namespace GalveTix.CalbeMex {
                 output.Append("\n");
                 foreach (CommandSwitch cmdSwitch in Switches) {
                     if (cmdSwitch.Explicit) {
-                        output.AppendFormat("\t{0,-10} {1}\n", cmdSwitch.Name, cmdSwitch.Value.ToString());
+                        output.AppendFormat("\t{0,-10} {1}\n", cmdSwitch.Name, cmdSwitch.Value);
                         hasAnyFlags = true;
                     }
                 }

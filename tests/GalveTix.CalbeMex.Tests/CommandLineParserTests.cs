@@ -80,12 +80,13 @@ namespace GalveTix.CalbeMex.Tests
         [Fact]
         public void UsageOptionsAndExplicitOptions()
         {
-            Parse("-name n", out CommandLineParser parser);
+            Parse("-name", out CommandLineParser parser);
             Assert.Contains("\t-flag       true/false \tA flag\n\t-f          \t\t * Alias for \"-flag\" switch\n", parser.Usage);
             Assert.Contains("\t-colour     Enum \tA colour\n", parser.Usage);
             Assert.DoesNotContain("-count", parser.Usage);
             Assert.Contains("\tflag       False\n", parser.Options);
-            Assert.Contains("\tname       n\n", parser.ExplicitOptions);
+            Assert.Contains("\tname       \n", parser.Options);
+            Assert.Contains("\tname       \n", parser.ExplicitOptions);
             Assert.DoesNotContain("flag", parser.ExplicitOptions);
         }
     }
