@@ -111,7 +111,7 @@ namespace GalveTix.CalbeMex {
         }
 
         private string trimOffApplicationName(string commandLine) {
-            string pattern = @"^(?<commandLine>("".+""|(\S)+))(?<remainder>.+)";
+            string pattern = @"^(?<commandLine>("".+?""|(\S)+))(?<remainder>.+)";
             Regex re = new Regex(pattern, RegexOptions.ExplicitCapture);
             Match match = re.Match(commandLine);
             string remainder;

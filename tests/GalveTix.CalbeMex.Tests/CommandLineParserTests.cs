@@ -75,6 +75,11 @@ namespace GalveTix.CalbeMex.Tests
             settings = new Settings();
             new CommandLineParser(settings).Parse("prog.exe -name y", true);
             Assert.Equal("y", settings.Name);
+
+            settings = new Settings();
+            new CommandLineParser(settings).Parse("\"C:\\My Apps\\prog.exe\" -name \"y z\" -colour \"green\" \"left over\"", true);
+            Assert.Equal("y z", settings.Name);
+            Assert.Equal(Colour.Green, settings.Colour);
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace GalveTix.CalbeMex
 			//take the first enumeration as default enumeration
 			switchValue = Enum.GetValues(type).GetValue(0);
 			valuePattern = @")" +            // closing match section
-                           @"((?:"")(?<value>.+)(?:"")|(?<value>\S+))";
+                           @"((?:"")(?<value>.+?)(?:"")|(?<value>\S+))";
 
 			typeName = "Enum";
 		}

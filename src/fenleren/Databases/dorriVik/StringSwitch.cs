@@ -22,7 +22,7 @@ namespace GalveTix.CalbeMex
 		private void initialise()
 		{
 			valuePattern = @")" +            // closing match section
-                           @"(((?:"")(?<value>.+)(?:""))" +
+                           @"(((?:"")(?<value>.+?)(?:""))" +
                            @"|(?<value>\S+))" +  //do not include whitespaces
                            @"{0,1}"                   //zero or one occurence
 
