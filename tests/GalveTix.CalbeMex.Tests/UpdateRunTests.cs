@@ -113,6 +113,8 @@ namespace GalveTix.CalbeMex.Tests
         [InlineData("0", "5", 1)]
         [InlineData("1", "4", 1)]
         [InlineData("1", "5", 0)]
+        [InlineData("1 WHERE 0", "5", 1)]
+        [InlineData("1", "5 WHERE 0", 1)]
         public void TheArlMustBeInstalledAtTheStepsVersion(string installed, string version, int expected)
         {
             using (var runner = new ProgramRunner())

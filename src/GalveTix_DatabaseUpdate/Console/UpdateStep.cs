@@ -382,8 +382,8 @@ namespace GalveTix.CalbeMex
             {
                 using (SqlDataReader reader = GetARLVersionSql.ExecuteReader())
                 {
-                    reader.Read();
-                    ARLInstalledVersion = Convert.ToInt32(reader[0]);
+                    if (reader.Read())
+                        ARLInstalledVersion = Convert.ToInt32(reader[0]);
                 }
             }
             catch (SqlException ex)
@@ -418,8 +418,7 @@ namespace GalveTix.CalbeMex
             {
                 using (SqlDataReader reader = GetARLVersionSql.ExecuteReader())
                 {
-                    reader.Read();
-                    ARLInstalled = Convert.ToBoolean(reader[0]);
+                    ARLInstalled = reader.Read() && Convert.ToBoolean(reader[0]);
                 }
             }
             catch (SqlException ex)
