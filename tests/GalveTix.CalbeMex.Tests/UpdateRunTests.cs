@@ -79,6 +79,19 @@ namespace GalveTix.CalbeMex.Tests
         }
 
         [Fact]
+        public void AVersionQueryWithoutARowFailsTheRun()
+        {
+            using (var runner = new ProgramRunner())
+            {
+                runner.Write("a.sql", "SELECT 1;");
+                int exitCode = Run(runner, NewDatabase(), "", out string output,
+                    Step(1, "1", "", "", "filename=\"a.sql\"").Replace("AS Value", "AS Value WHERE 0"));
+                Assert.Equal(1, exitCode);
+                Assert.Contains("\tRequired version: 1\n\tThe update of P failed. See m.log for details.", output);
+            }
+        }
+
+        [Fact]
         public void WarningsPrintedByTheFilesComeAtTheEnd()
         {
             using (var runner = new ProgramRunner())

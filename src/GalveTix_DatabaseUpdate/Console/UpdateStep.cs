@@ -529,7 +529,8 @@ namespace GalveTix.CalbeMex
             {
                 using (SqlDataReader reader = GetSourceVersion.ExecuteReader())
                 {
-                    reader.Read();
+                    if (reader.Read() == false)
+                        return false;
                     LogFile.WriteLine(Resources.FoundVersion, reader["Value"].ToString());
                     p_SourceVersion = reader["Value"].ToString();
                 }
