@@ -98,10 +98,10 @@ namespace GalveTix.CalbeMex
 
         private bool GetTestObjectOwners(XmlNode p_Node)
         {
-            XmlNode SkipObjectOwnerCheckNode = p_Node.Attributes.GetNamedItem("testobjectowners");
+            XmlNode TestObjectOwnersNode = p_Node.Attributes.GetNamedItem("testobjectowners");
 
-            if (SkipObjectOwnerCheckNode != null)
-                return Convert.ToBoolean(SkipObjectOwnerCheckNode.Value);
+            if (TestObjectOwnersNode != null)
+                return Convert.ToBoolean(TestObjectOwnersNode.Value);
             else
                 return false;
         }
@@ -412,11 +412,11 @@ namespace GalveTix.CalbeMex
         {
             bool returnValue = true;
 
-            SqlCommand GetARLVersionSql = new SqlCommand(ARLInstalledSQL, p_SqlConnection);
+            SqlCommand GetARLInstalledSql = new SqlCommand(ARLInstalledSQL, p_SqlConnection);
 
             try
             {
-                using (SqlDataReader reader = GetARLVersionSql.ExecuteReader())
+                using (SqlDataReader reader = GetARLInstalledSql.ExecuteReader())
                 {
                     ARLInstalled = reader.Read() && Convert.ToBoolean(reader[0]);
                 }
