@@ -513,8 +513,7 @@ namespace GalveTix.CalbeMex
         {
             const string query = "SELECT SERVERPROPERTY('productversion') AS DBVersion";
             var sqlCommandQ = new SqlCommand(query, sqlConnection);
-            var versionNo = sqlCommandQ.ExecuteScalar().ToString();
-            return versionNo;
+            return sqlCommandQ.ExecuteScalar().ToString();
         }
 
         private bool GetSourceVersion(SqlConnection p_SqlConnection, out string p_SourceVersion)
